@@ -1,0 +1,166 @@
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace AntiHacker.Patches
+{
+    /// <summary>
+    /// Intercepts terminal commands. A Harmony prefix on ParsePlayerSentence returns
+    /// our own reply node instead of the vanilla parse result.
+    ///
+    /// fixship             - repairs the ship.
+    /// clean all           - host-only; stores every storable placed ship object.
+    /// clean &lt;name&gt;        - host-only; stores placed ship objects whose name matches.
+    /// </summary>
+    [HarmonyPatch(typeof(Terminal))]
+    internal class TerminalCommandPatch
+    {
+        private static TerminalNode Reply(string text)
+        {
+            var node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.clearPreviousText = true;
+            node.displayText = text + "\n\n";
+            return node;
+        }
+
+        [HarmonyPatch(nameof(Terminal.ParsePlayerSentence))]
+        [HarmonyPrefix]
+        private static bool ParsePlayerSentencePrefix(Terminal __instance, ref TerminalNode __result)
+        {
+            // Same normalization the base code applies (it strips ' : ; , .)
+            string sentence = __instance.screenText.text
+                .Substring(__instance.screenText.text.Length - __instance.textAdded)
+                .Replace("'", "").Replace(":", "").Replace(";", "")
+                .Replace(",", "").Replace(".", "").Trim().ToLowerInvariant();
+
+            // fixship has no host check here, so any player who types it at their own terminal
+            // runs Plugin.RepairShip locally.
+            if (sentence == "fixship")
+            {
+                __result = Reply(Plugin.RepairShip());
+                return false;
+            }
+
+            if (sentence == "clean all")
+            {
+                __result = HandleCleanAll();
+                return false;
+            }
+
+            // Tested after "clean all", so "clean all" never reaches the name search; the 6 is the
+            // length of "clean ".
+            if (sentence.StartsWith("clean "))
+            {
+                __result = HandleClean(__instance, sentence.Substring(6).Trim());
+                return false;
+            }
+
+            return true;
+        }
+
+        private static TerminalNode HandleCleanAll()
+        {
+            // The store RPCs below come from the host, so the remote-client guard in
+            // ShipBuildRpcGuard lets them through.
+            if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsHost)
+                return Reply("Only the host can clean ship objects.");
+
+            var player = GameNetworkManager.Instance?.localPlayerController;
+            if (player == null)
+                return Reply("Player not found.");
+
+            int cleaned = 0;
+            foreach (var po in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
+            {
+                if (po == null || po.parentObject == null) continue;
+
+                // Only valid unlockables
+                int uid = po.unlockableID;
+                // An unlockableID outside the list would throw on indexing, so such objects are
+                // skipped.
+                if (uid < 0 || uid >= StartOfRound.Instance.unlockablesList.unlockables.Count) continue;
+                UnlockableItem ui = StartOfRound.Instance.unlockablesList.unlockables[uid];
+                if (ui == null || ui.unlockableName == "Terminal") continue;
+                // Objects already stored are skipped so they are not counted twice.
+                if (ui.inStorage || !ui.canBeStored) continue;
+
+                // Skip objects far below the map
+                if (po.parentObject.transform.position.y < -100f) continue;
+
+                // Skip objects that still have grabbable items on them
+                if (po.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
+
+                // Cancel build mode before storing
+                if (ShipBuildModeManager.Instance.InBuildMode)
+                    ShipBuildModeManager.Instance.CancelBuildMode(cancel: true);
+
+                var netObj = po.parentObject.GetComponent<NetworkObject>();
+                if (netObj == null) continue;
+
+                NetworkObjectReference objRef = netObj;
+                // The count rises once per RPC sent, so the reply counts requests, not confirmed
+                // stores.
+                ShipBuildModeManager.Instance.StoreObjectServerRpc(objRef, (int)player.playerClientId);
+                cleaned++;
+            }
+
+            return Reply($"Stored {cleaned} objects.");
+        }
+
+        private static TerminalNode HandleClean(Terminal terminal, string searchName)
+        {
+            if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsHost)
+                return Reply("Only the host can clean ship objects.");
+
+            var player = GameNetworkManager.Instance?.localPlayerController;
+            if (player == null)
+                return Reply("Player not found.");
+
+            int cleaned = 0;
+            string cleanedName = "";
+            foreach (var po in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
+            {
+                if (po == null || po.parentObject == null) continue;
+
+                // Only valid unlockables whose name matches
+                int uid = po.unlockableID;
+                if (uid < 0 || uid >= StartOfRound.Instance.unlockablesList.unlockables.Count) continue;
+                UnlockableItem ui = StartOfRound.Instance.unlockablesList.unlockables[uid];
+                if (ui == null || string.IsNullOrEmpty(ui.unlockableName)) continue;
+                // searchName is already lowercased by the parser, so lowercasing the unlockable
+                // name makes the match case-insensitive; "clean tele" matches every name
+                // containing "tele".
+                if (!ui.unlockableName.ToLower().Contains(searchName)) continue;
+                if (ui.unlockableName == "Terminal") continue;
+                if (ui.inStorage || !ui.canBeStored) continue;
+
+                // Skip objects far below the map
+                if (po.parentObject.transform.position.y < -100f) continue;
+
+                // Skip objects that still have grabbable items on them
+                if (po.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
+
+                // Cancel build mode before storing
+                if (ShipBuildModeManager.Instance.InBuildMode)
+                    ShipBuildModeManager.Instance.CancelBuildMode(cancel: true);
+
+                var netObj = po.parentObject.GetComponent<NetworkObject>();
+                if (netObj == null) continue;
+
+                NetworkObjectReference objRef = netObj;
+                ShipBuildModeManager.Instance.StoreObjectServerRpc(objRef, (int)player.playerClientId);
+                cleaned++;
+                // Only the last matched name is kept, so when several kinds match, the reply names
+                // just one of them.
+                cleanedName = ui.unlockableName;
+            }
+
+            if (cleaned > 0)
+                return Reply($"Stored {cleaned} '{cleanedName}'(s).");
+
+            // Also shown when every match was filtered out, for example by being stored already or
+            // having items on it.
+            return Reply($"Could not find a storable object matching '{searchName}' on the ship.");
+        }
+    }
+}
