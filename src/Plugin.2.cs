@@ -18,7 +18,7 @@ namespace AntiHacker
     /// tool with contextual hotkeys (teleport / lights / terminal move...).
     /// </summary>
     [BepInPlugin(PLUGIN_GUID, PLUGIN_NAME, PLUGIN_VERSION)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         public const string PLUGIN_GUID = "com.pritano.antihacker";
         public const string PLUGIN_NAME = "AntiHacker";
@@ -118,6 +118,8 @@ namespace AntiHacker
             harmony.PatchAll();
             // Track which client sent each RPC
             PatchRpcSenderTracking();
+            Patches.BatchGuard.Hook();
+            Patches.LengthGuard.HookAll();
 
             // ---- Lobby join listener ----
             SteamMatchmaking.OnLobbyMemberJoined += OnLobbyMemberJoined;
