@@ -47,7 +47,7 @@ namespace Example
             return go;
         }
 
-        static T Spawn<T>(string name, Vector3 position = default) where T : NetworkBehaviour, new()
+        public static T Spawn<T>(string name, Vector3 position = default) where T : NetworkBehaviour, new()
         {
             var go = Make(name, position);
             var component = go.AddComponent<T>();
@@ -55,7 +55,7 @@ namespace Example
             return component;
         }
 
-        static GameObject Spawned(string name, Vector3 position)
+        public static GameObject Spawned(string name, Vector3 position)
         {
             var go = Make(name, position);
             go.AddComponent<NetworkObject>().Spawn();
