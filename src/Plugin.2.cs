@@ -535,6 +535,11 @@ namespace AntiHacker
                 }
             }
 
+            // The rotation tip shows when build mode starts, whether the game or F6/F8 started it.
+            bool inBuildMode = ShipBuildModeManager.Instance != null && ShipBuildModeManager.Instance.InBuildMode;
+            if (inBuildMode && !wasInBuildMode) ShowRotationTip();
+            wasInBuildMode = inBuildMode;
+
             // Build mode rotation and reset using the arrow keys
             if (ShipBuildModeManager.Instance != null &&
                 ShipBuildModeManager.Instance.InBuildMode &&

@@ -11,6 +11,7 @@ namespace AntiHacker.Patches
     /// fixship             - repairs the ship.
     /// clean all           - host-only; stores every storable placed ship object.
     /// clean &lt;name&gt;        - host-only; stores placed ship objects whose name matches.
+    /// money &lt;n&gt;, +n, -n  - host-only, with EnableMoneyCommand; sets or adjusts group credits.
     /// </summary>
     [HarmonyPatch(typeof(Terminal))]
     internal class TerminalCommandPatch
@@ -55,7 +56,29 @@ namespace AntiHacker.Patches
                 return false;
             }
 
+            if (sentence == "money" || sentence.StartsWith("money "))
+            {
+                __result = HandleMoney(__instance, sentence.Substring(5).Trim());
+                return false;
+            }
+
             return true;
+        }
+
+        private static TerminalNode HandleMoney(Terminal terminal, string amount)
+        {
+            if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsHost)
+                return Reply("Only the host can change the credits.");
+            if (!Plugin.Instance.EnableMoneyCommand.Value)
+                return Reply("The money command is disabled (EnableMoneyCommand).");
+            if (!int.TryParse(amount, out int value))
+                return Reply("Usage: money <amount>, money +<amount> or money -<amount>.");
+
+            // A signed amount adjusts the credits, a plain one sets them; they never go below 0.
+            int credits = System.Math.Max(0, amount.StartsWith("+") || amount.StartsWith("-") ? terminal.groupCredits + value : value);
+            // The host's own sync RPC applies the credits as the terminal does.
+            terminal.SyncGroupCreditsServerRpc(credits, terminal.numberOfItemsInDropship);
+            return Reply($"Group credits set to {credits}.");
         }
 
         private static TerminalNode HandleCleanAll()

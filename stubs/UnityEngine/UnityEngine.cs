@@ -48,15 +48,24 @@ namespace UnityEngine
         // Every object not destroyed, in creation order.
         internal static readonly List<Object> live = new();
 
+        bool destroyed;
+
         public string name { get; set; }
 
         public Object() => live.Add(this);
 
+        // A destroyed object equals null, as in Unity.
+        public static bool operator ==(Object a, Object b) => a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object o) => ReferenceEquals(this, o);
+        public override int GetHashCode() => base.GetHashCode();
+
         public static void Destroy(Object obj)
         {
             live.Remove(obj);
+            obj.destroyed = true;
             if (obj is GameObject go)
-                foreach (var c in go.components) live.Remove(c);
+                foreach (var c in go.components) Destroy(c);
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
