@@ -92,18 +92,18 @@ namespace AntiHacker.Tests
             return stream.ToArray();
         }
 
-        protected void Send(PlayerControllerB sender, params (uint Type, byte[] Body)[] messages) =>
-            Scene.Network.ConnectionManager.Receive(Scene.Network.ConnectionManager.ClientIdToTransportId(sender.actualClientId), Packet(messages));
+        protected void Send(PlayerControllerB sender, params (uint Type, byte[] Body)[] messages) => Send(sender, Packet(messages));
 
-        // Magic, message count, length and xxHash64 of the body, then each message's packed type
-        // and length and its body.
-        protected static byte[] Packet(params (uint Type, byte[] Body)[] messages)
-        {
-            var body = messages.SelectMany(m => Packed(m.Type).Concat(Packed((uint)m.Body.Length)).Concat(m.Body)).ToArray();
-            var header = Args((ushort)4448, (ushort)messages.Length, 16 + body.Length,
-                System.IO.Hashing.XxHash64.HashToUInt64(body));
-            return header.Concat(body).ToArray();
-        }
+        protected void Send(PlayerControllerB sender, byte[] packet) =>
+            Scene.Network.ConnectionManager.Receive(Scene.Network.ConnectionManager.ClientIdToTransportId(sender.actualClientId), packet);
+
+        protected static byte[] Packet(params (uint Type, byte[] Body)[] messages) =>
+            Wrap(messages.SelectMany(m => Packed(m.Type).Concat(Packed((uint)m.Body.Length)).Concat(m.Body)).ToArray(), messages.Length);
+
+        // Magic, message count, length and xxHash64 of the body, then the messages: each one's
+        // packed type and length and its body.
+        protected static byte[] Wrap(byte[] body, int count) =>
+            Args((ushort)4448, (ushort)count, 16 + body.Length, System.IO.Hashing.XxHash64.HashToUInt64(body)).Concat(body).ToArray();
 
         protected static byte[] Packed(uint value)
         {
