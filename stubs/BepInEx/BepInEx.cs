@@ -97,8 +97,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool SaveOnConfigSet { get; set; } = true;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
@@ -148,7 +146,7 @@ namespace BepInEx.Configuration
             set
             {
                 this.value = value;
-                if (file.SaveOnConfigSet) file.Save();
+                file.Save();
             }
         }
 

@@ -68,9 +68,10 @@ namespace MonoMod.RuntimeDetour
         static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions, MethodBase original, SRE.ILGenerator generator)
         {
             var body = instructions.ToList();
-            foreach (var (from, to, orig) in hooks.Where(h => h.From == original))
+            for (var id = 1; id <= hooks.Count; id++)
             {
-                var id = hooks.FindIndex(h => h.To == to && h.From == from) + 1;
+                var (from, to, orig) = hooks[id - 1];
+                if (from != original) continue;
                 var originalBody = generator.DefineLabel();
                 var head = new List<CodeInstruction>
                 {
