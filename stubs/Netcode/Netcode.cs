@@ -71,7 +71,6 @@ namespace Unity.Netcode
     {
         public enum State { PendingConnection, PendingApproval }
 
-        public ulong ClientId;
         public State ConnectionState;
     }
 
@@ -106,7 +105,7 @@ namespace Unity.Netcode
             var clientId = nextClientId++;
             TransportIdToClientIdMap[transportId] = clientId;
             ClientIdToTransportIdMap[clientId] = transportId;
-            PendingClients[clientId] = new PendingClient { ClientId = clientId };
+            PendingClients[clientId] = new PendingClient();
             return clientId;
         }
 
@@ -246,7 +245,7 @@ namespace Unity.Netcode
 
     public interface IDeferredNetworkMessageManager
     {
-        enum TriggerType { OnSpawn, OnAddPrefab }
+        enum TriggerType { OnSpawn }
     }
 
     // Messages for objects not spawned yet wait here for their trigger.
@@ -382,7 +381,7 @@ namespace Unity.Netcode
     {
     }
 
-    public enum SendTo { Server, NotServer, Owner, Everyone, ClientsAndHost }
+    public enum SendTo { Everyone }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute

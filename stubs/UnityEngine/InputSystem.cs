@@ -6,7 +6,7 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, End, LeftArrow, RightArrow, UpArrow, DownArrow, F5, F6, F7, F8, F9
+        End, LeftArrow, RightArrow, UpArrow, DownArrow, F5, F6, F7, F8, F9
     }
 
     public class KeyControl
