@@ -179,7 +179,7 @@ namespace Example
         {
             var clientId = Connect(steamId, out _);
             Network.ConnectionManager.PendingClients.Remove(clientId);
-            Network.ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
+            Network.ConnectedClients[clientId] = new NetworkClient();
             return AddPlayer(clientId, steamId);
         }
     }

@@ -43,9 +43,18 @@ namespace AntiHacker.Tests
 
         public void Dispose() => Console.SetOut(console);
 
+        static ulong nextSteamId = 76561190000001000ul;
+
+        protected static ulong NewSteamId() => nextSteamId++;
+
+        // A remote client that joined under a Steam ID of its own.
+        protected PlayerControllerB JoinClient() => Scene.Join(NewSteamId());
+
         protected static bool Banned(ulong steamId) => Security.IsBanned(steamId);
 
         protected bool Connected(PlayerControllerB player) => Scene.Network.ConnectedClients.ContainsKey(player.actualClientId);
+
+        protected bool Punished(PlayerControllerB player) => Banned(player.playerSteamId) && !Connected(player);
 
         // One frame with `key` pressed.
         protected static void Press(Key key)

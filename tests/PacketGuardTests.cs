@@ -32,12 +32,9 @@ namespace AntiHacker.Tests
 
     public class PacketGuardTests : HostTest
     {
-        static ulong nextSteamId = 76561190000002000ul;
         readonly PlayerControllerB client;
 
-        public PacketGuardTests() => client = Scene.Join(nextSteamId++);
-
-        bool Punished(PlayerControllerB player) => Banned(player.playerSteamId) && !Connected(player);
+        public PacketGuardTests() => client = JoinClient();
 
         uint T<TMessage>() => Type<TMessage>(Scene.Network);
 
@@ -73,7 +70,7 @@ namespace AntiHacker.Tests
             };
             foreach (var (reason, packet) in cases)
             {
-                var sender = Scene.Join(nextSteamId++);
+                var sender = JoinClient();
                 Send(sender, packet);
                 Assert.True(Punished(sender), reason);
                 Assert.Contains("Malformed/unauthorized Netcode packet: " + reason, Log.ToString());
@@ -88,7 +85,7 @@ namespace AntiHacker.Tests
             Assert.False(Connected(client));
             Assert.False(Banned(client.playerSteamId));
 
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             Send(other, Packet(Enumerable.Repeat((T<SceneEventMessage>(), new byte[0]), 20001).ToArray()));
             Assert.False(Connected(other));
             Assert.False(Banned(other.playerSteamId));
@@ -98,7 +95,7 @@ namespace AntiHacker.Tests
         [Fact]
         public void PendingClientJoinsWithAConnectionRequestAndNothingElse()
         {
-            var steamId = nextSteamId++;
+            var steamId = NewSteamId();
             var clientId = Scene.Connect(steamId, out var transportId);
             Scene.Network.ConnectionManager.Receive(transportId, Packet(ServerRpc(Scene.Terminal, "SyncGroupCreditsServerRpc", 1, 0)));
             Assert.Equal(500, Scene.Terminal.groupCredits);
@@ -112,7 +109,7 @@ namespace AntiHacker.Tests
         [Fact]
         public void MalformedConnectionRequestIsPunished()
         {
-            var steamId = nextSteamId++;
+            var steamId = NewSteamId();
             var clientId = Scene.Connect(steamId, out var transportId);
             Scene.Network.ConnectionManager.Receive(transportId, Packet((T<ConnectionRequestMessage>(), ConnectionRequest("v73", 2000))));
             Assert.Contains("bad connection request", Log.ToString());
@@ -126,7 +123,7 @@ namespace AntiHacker.Tests
             var rpc = Packet(ServerRpc(Scene.Terminal, "SyncGroupCreditsServerRpc", 1, 0));
             Scene.Network.ConnectionManager.Receive(424242, rpc);
 
-            var stranger = Scene.Connect(nextSteamId++, out var transportId);
+            var stranger = Scene.Connect(NewSteamId(), out var transportId);
             Scene.Network.ConnectionManager.PendingClients.Remove(stranger);
             Scene.Network.ConnectionManager.Receive(transportId, rpc);
             Assert.Equal(500, Scene.Terminal.groupCredits);
@@ -143,12 +140,12 @@ namespace AntiHacker.Tests
             Assert.True(Punished(client));
             Assert.Contains("Called __rpc_handler_1003, a ClientRpc only the host can call", Log.ToString());
 
-            var debugger = Scene.Join(nextSteamId++);
+            var debugger = JoinClient();
             Rpc(debugger, Scene.Round, "Debug_SyncSetTimeScaleRpc", 9f);
             Assert.True(Punished(debugger));
             Assert.Contains("a host-only/debug Rpc", Log.ToString());
 
-            var proxy = Scene.Join(nextSteamId++);
+            var proxy = JoinClient();
             Send(proxy, (T<ProxyMessage>(), Args(0, proxy.actualClientId).Concat(RpcBody(Scene.Terminal, "SyncGroupCreditsServerRpc", 1, 0)).ToArray()));
             Assert.True(Punished(proxy));
             Assert.Equal(500, Scene.Terminal.groupCredits);
@@ -157,7 +154,7 @@ namespace AntiHacker.Tests
         [Fact]
         public void PlayerRpcsOnAnotherPlayersBody_OwnerOnlyPunished_UniversalDroppedSilently()
         {
-            var victim = Scene.Join(nextSteamId++);
+            var victim = JoinClient();
             Rpc(client, victim, "PlayerJumpRpc");
             Assert.False(victim.isJumping);
             Assert.True(Connected(client));
@@ -172,7 +169,7 @@ namespace AntiHacker.Tests
         [Fact]
         public void ProxiedRpcIsCreditedToItsRealSender()
         {
-            var named = Scene.Join(nextSteamId++);
+            var named = JoinClient();
             Send(client, (T<ProxyMessage>(), Args(0, named.actualClientId).Concat(RpcBody(client, "UpdatePlayerPositionRpc", new Vector3(1, 1, 1))).ToArray()));
             Assert.Equal(new Vector3(1, 1, 1), client.transform.position);
             Assert.True(Connected(named) && Connected(client));
@@ -209,7 +206,7 @@ namespace AntiHacker.Tests
             Assert.True(Punished(client));
             Assert.Equal("hello", chat.lastMessage);
 
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             Send(other, (T<ServerRpcMessage>(), RpcBody(Scene.Terminal, "BuyItemsServerRpc", 1000, 1, 2, 3)));
             Assert.True(Punished(other));
             Assert.Equal(400, Scene.Terminal.groupCredits);

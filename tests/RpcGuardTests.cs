@@ -8,12 +8,9 @@ namespace AntiHacker.Tests
 {
     public class RpcGuardTests : HostTest
     {
-        static ulong nextSteamId = 76561190000001000ul;
         readonly PlayerControllerB client;
 
-        public RpcGuardTests() => client = Scene.Join(nextSteamId++);
-
-        bool Punished(PlayerControllerB player) => Banned(player.playerSteamId) && !Connected(player);
+        public RpcGuardTests() => client = JoinClient();
 
         static T Item<T>(string name, Vector3 position, int scrapValue = 0, bool inShip = false) where T : GrabbableObject, new()
         {
@@ -107,7 +104,7 @@ namespace AntiHacker.Tests
             Rpc(client, client, "ThrowObjectServerRpc", shipItem, false, false, new Vector3(40, 0, 0), 0);
             Assert.True(Punished(client));
 
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             var held = Item<GrabbableObject>("Bottle", new Vector3(1, 1, 3));
             (other.currentlyHeldObjectServer, held.playerHeldBy) = (held, other);
             Rpc(other, other, "ThrowObjectServerRpc", held, false, false, new Vector3(float.NaN, 0, 0), 0);
@@ -137,7 +134,7 @@ namespace AntiHacker.Tests
             Rpc(client, client, "PlaceObjectServerRpc", item, 0ul, Vector3.zero, false);
             Assert.True(Punished(client));
 
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             var carried = Item<GrabbableObject>("Bottle", new Vector3(1, 1, 3));
             (other.currentlyHeldObjectServer, carried.playerHeldBy) = (carried, other);
             var nest = HostScene.Spawn<ShipTeleporter>("Nest", new Vector3(2, 1, 2));
@@ -184,7 +181,7 @@ namespace AntiHacker.Tests
             Rpc(client, Scene.Round, "BuyShipUnlockableServerRpc", 9, 0);
             Assert.True(Punished(client));
 
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             Rpc(other, Scene.Round, "BuyShipUnlockableServerRpc", 2, 0);
             Assert.True(Punished(other));
         }
@@ -229,12 +226,12 @@ namespace AntiHacker.Tests
             Assert.True(Punished(client));
             Scene.Game.gameHasStarted = true;
 
-            var dead = Scene.Join(nextSteamId++);
+            var dead = JoinClient();
             dead.isPlayerDead = true;
             Rpc(dead, Scene.Round, "EndGameServerRpc", 2);
             Assert.True(Punished(dead));
 
-            var far = Scene.Join(nextSteamId++);
+            var far = JoinClient();
             far.transform.position = new Vector3(0, 1, -4);
             Rpc(far, Scene.Lever, "PlayLeverPullEffectsServerRpc", true);
             Assert.True(Punished(far));
@@ -323,7 +320,7 @@ namespace AntiHacker.Tests
 
             Rpc(client, Scene.Terminal, "SyncGroupCreditsServerRpc", -5, 0);
             Assert.True(Punished(client));
-            var other = Scene.Join(nextSteamId++);
+            var other = JoinClient();
             Rpc(other, Scene.Terminal, "BuyItemsServerRpc", new int[0], 1201, 0);
             Assert.True(Punished(other));
         }

@@ -45,7 +45,7 @@ namespace Unity.Netcode
             IsServer = IsHost = true;
             LocalClientId = 0;
             ConnectionManager = new NetworkConnectionManager(this);
-            ConnectedClients[0] = new NetworkClient { ClientId = 0, IsServer = true };
+            ConnectedClients[0] = new NetworkClient { IsServer = true };
         }
 
         public void DisconnectClient(ulong clientId) => ConnectionManager.OnClientDisconnectFromServer(clientId);
@@ -63,7 +63,6 @@ namespace Unity.Netcode
 
     public class NetworkClient
     {
-        public ulong ClientId;
         public bool IsServer;
     }
 
@@ -134,7 +133,7 @@ namespace Unity.Netcode
                 return;
             }
             PendingClients.Remove(clientId);
-            ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
+            ConnectedClients[clientId] = new NetworkClient();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
