@@ -166,7 +166,7 @@ namespace Example
             return player;
         }
 
-        // A client connecting through Steam; approved as Netcode approves it when `approve`.
+        // A client connecting through Steam: its Steam connection, and its Netcode client waiting for its connection request.
         public ulong Connect(ulong steamId, out ulong transportId)
         {
             transportId = nextTransportId++;

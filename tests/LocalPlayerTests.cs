@@ -142,11 +142,13 @@ namespace AntiHacker.Tests
             Type("money -300");
             Assert.Equal("Group credits set to 700.", Scene.Terminal.currentNode.displayText.Trim());
             Assert.Equal(700, Scene.Terminal.groupCredits);
+            Assert.Equal("Group credits set to 0.", Type("money -1000"));
+            Assert.Equal(0, Scene.Terminal.groupCredits);
             Assert.StartsWith("Usage", Type("money lots"));
 
             Scene.Network.IsHost = false;
             Assert.Equal("Only the host can change the credits.", Type("money 5"));
-            Assert.Equal(700, Scene.Terminal.groupCredits);
+            Assert.Equal(0, Scene.Terminal.groupCredits);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -74,8 +75,8 @@ namespace AntiHacker.Patches
             if (!int.TryParse(amount, out int value))
                 return Reply("Usage: money <amount>, money +<amount> or money -<amount>.");
 
-            // A signed amount adjusts the credits, a plain one sets them.
-            int credits = amount.StartsWith("+") || amount.StartsWith("-") ? terminal.groupCredits + value : value;
+            // A signed amount adjusts the credits, never below zero; a plain one sets them.
+            int credits = amount.StartsWith("+") || amount.StartsWith("-") ? Math.Max(0, terminal.groupCredits + value) : value;
             // The host's own sync RPC applies the credits as the terminal does.
             terminal.SyncGroupCreditsServerRpc(credits, terminal.numberOfItemsInDropship);
             return Reply($"Group credits set to {credits}.");
