@@ -18,7 +18,7 @@ class ModdedCheckPatch
             __result = ModdedState.NotModded;
             return;
         }
-        if (!Chainloader.PluginInfos.Keys.Any(guid => guid != "com.pritano.antihacker"))
+        if (!Chainloader.PluginInfos.Keys.Any(guid => guid != Plugin.PLUGIN_GUID))
         {
             __result = ModdedState.NotModded;
             return;
