@@ -323,7 +323,7 @@ namespace AntiHacker
                         // arguments excludes the upper bound, so the index is always valid.
                         if (RoundManager.Instance.insideAINodes != null && RoundManager.Instance.insideAINodes.Length > 0)
                         {
-                            var town = RoundManager.Instance.insideAINodes[UnityEngine.Random.Range(0, RoundManager.Instance.insideAINodes.Length)].transform.position;
+                            var insideNodePosition = RoundManager.Instance.insideAINodes[UnityEngine.Random.Range(0, RoundManager.Instance.insideAINodes.Length)].transform.position;
 
                             // The player's location flags are switched to inside the facility so
                             // they match the destination. Held items are updated the same way
@@ -333,7 +333,7 @@ namespace AntiHacker
                             localPlayer.isInsideFactory = true;
                             localPlayer.averageVelocity = 0f;
                             localPlayer.velocityLastFrame = UnityEngine.Vector3.zero;
-                            localPlayer.TeleportPlayer(town, false, 0f, false, true);
+                            localPlayer.TeleportPlayer(insideNodePosition, false, 0f, false, true);
 
                             AudioReverbPresets audio = Object.FindObjectOfType<AudioReverbPresets>();
                             // The length check guarantees that index 2 exists.
