@@ -304,7 +304,7 @@ namespace AntiHacker.Patches
                 return;
             }
 
-            var shortReason = reason + " (" + Contents(self.MessageManager, payload) + ")";
+            var detailedReason = reason + " (" + Contents(self.MessageManager, payload) + ")";
             // Both the rate window and the client state are forgotten, so a reconnect starts
             // fresh.
             rates.Remove(transportId);
@@ -312,9 +312,9 @@ namespace AntiHacker.Patches
 
             // Flooding only disconnects. Malformed or unauthorized packets are punished.
             if (flooding)
-                Security.Disconnect(self.NetworkManager, clientId, shortReason);
+                Security.Disconnect(self.NetworkManager, clientId, detailedReason);
             else
-                Security.Punish(clientId, "Malformed/unauthorized Netcode packet: " + shortReason);
+                Security.Punish(clientId, "Malformed/unauthorized Netcode packet: " + detailedReason);
         }
 
         /// <summary>The message types declared in a packet, grouped and named, for saying what one was.</summary>
