@@ -94,31 +94,31 @@ namespace AntiHacker.Patches
                 return Reply("Player not found.");
 
             int cleaned = 0;
-            foreach (var po in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
+            foreach (var placeable in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
             {
-                if (po == null || po.parentObject == null) continue;
+                if (placeable == null || placeable.parentObject == null) continue;
 
                 // Only valid unlockables
-                int uid = po.unlockableID;
+                int uid = placeable.unlockableID;
                 // An unlockableID outside the list would throw on indexing, so such objects are
                 // skipped.
                 if (uid < 0 || uid >= StartOfRound.Instance.unlockablesList.unlockables.Count) continue;
-                UnlockableItem ui = StartOfRound.Instance.unlockablesList.unlockables[uid];
-                if (ui == null || ui.unlockableName == "Terminal") continue;
+                UnlockableItem unlockable = StartOfRound.Instance.unlockablesList.unlockables[uid];
+                if (unlockable == null || unlockable.unlockableName == "Terminal") continue;
                 // Objects already stored are skipped so they are not counted twice.
-                if (ui.inStorage || !ui.canBeStored) continue;
+                if (unlockable.inStorage || !unlockable.canBeStored) continue;
 
                 // Skip objects far below the map
-                if (po.parentObject.transform.position.y < -100f) continue;
+                if (placeable.parentObject.transform.position.y < -100f) continue;
 
                 // Skip objects that still have grabbable items on them
-                if (po.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
+                if (placeable.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
 
                 // Cancel build mode before storing
                 if (ShipBuildModeManager.Instance.InBuildMode)
                     ShipBuildModeManager.Instance.CancelBuildMode(cancel: true);
 
-                var netObj = po.parentObject.GetComponent<NetworkObject>();
+                var netObj = placeable.parentObject.GetComponent<NetworkObject>();
                 if (netObj == null) continue;
 
                 NetworkObjectReference objRef = netObj;
@@ -142,33 +142,33 @@ namespace AntiHacker.Patches
 
             int cleaned = 0;
             string cleanedName = "";
-            foreach (var po in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
+            foreach (var placeable in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
             {
-                if (po == null || po.parentObject == null) continue;
+                if (placeable == null || placeable.parentObject == null) continue;
 
                 // Only valid unlockables whose name matches
-                int uid = po.unlockableID;
+                int uid = placeable.unlockableID;
                 if (uid < 0 || uid >= StartOfRound.Instance.unlockablesList.unlockables.Count) continue;
-                UnlockableItem ui = StartOfRound.Instance.unlockablesList.unlockables[uid];
-                if (ui == null || string.IsNullOrEmpty(ui.unlockableName)) continue;
+                UnlockableItem unlockable = StartOfRound.Instance.unlockablesList.unlockables[uid];
+                if (unlockable == null || string.IsNullOrEmpty(unlockable.unlockableName)) continue;
                 // searchName is already lowercased by the parser, so lowercasing the unlockable
                 // name makes the match case-insensitive; "clean tele" matches every name
                 // containing "tele".
-                if (!ui.unlockableName.ToLower().Contains(searchName)) continue;
-                if (ui.unlockableName == "Terminal") continue;
-                if (ui.inStorage || !ui.canBeStored) continue;
+                if (!unlockable.unlockableName.ToLower().Contains(searchName)) continue;
+                if (unlockable.unlockableName == "Terminal") continue;
+                if (unlockable.inStorage || !unlockable.canBeStored) continue;
 
                 // Skip objects far below the map
-                if (po.parentObject.transform.position.y < -100f) continue;
+                if (placeable.parentObject.transform.position.y < -100f) continue;
 
                 // Skip objects that still have grabbable items on them
-                if (po.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
+                if (placeable.parentObject.GetComponentInChildren<GrabbableObject>() != null) continue;
 
                 // Cancel build mode before storing
                 if (ShipBuildModeManager.Instance.InBuildMode)
                     ShipBuildModeManager.Instance.CancelBuildMode(cancel: true);
 
-                var netObj = po.parentObject.GetComponent<NetworkObject>();
+                var netObj = placeable.parentObject.GetComponent<NetworkObject>();
                 if (netObj == null) continue;
 
                 NetworkObjectReference objRef = netObj;
@@ -176,7 +176,7 @@ namespace AntiHacker.Patches
                 cleaned++;
                 // Only the last matched name is kept, so when several kinds match, the reply names
                 // just one of them.
-                cleanedName = ui.unlockableName;
+                cleanedName = unlockable.unlockableName;
             }
 
             if (cleaned > 0)
