@@ -9,7 +9,7 @@ namespace AntiHacker.Patches;
 // Shared checks for RPCs sent by clients.
 internal static class RpcGuard
 {
-    static readonly Dictionary<ulong, List<float>> placeTimes = new();
+    static readonly Dictionary<ulong, List<float>> buildTimes = new();
     static readonly Dictionary<ulong, List<float>> shipGrabTimes = new();
     const int MaxCreditIncreaseBeforeBan = 1000;
 
@@ -31,10 +31,10 @@ internal static class RpcGuard
 
     public static bool BuildRateLimited(ulong sender, int maxPerSecond, out int countInWindow)
     {
-        if (!placeTimes.TryGetValue(sender, out var times))
+        if (!buildTimes.TryGetValue(sender, out var times))
         {
             times = new List<float>();
-            placeTimes[sender] = times;
+            buildTimes[sender] = times;
         }
 
         float now = Time.realtimeSinceStartup;
